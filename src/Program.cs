@@ -113,56 +113,61 @@ namespace SpCrmInstaller
                         stream.CopyTo(fs);
                     }
 
-                    using (ZipArchive archive = ZipFile.OpenRead(tempPayload))
+                    try
                     {
-                        int totalEntries = archive.Entries.Count;
-                        int extractedCount = 0;
-
-                        foreach (var entry in archive.Entries)
+                        using (ZipArchive archive = ZipFile.OpenRead(tempPayload))
                         {
-                            extractedCount++;
-                            // Progress runs from 30 to 75 across the entries. With 4 entries, the
-                            // second gives 30 + 0.5 * 45 = 52 (22.5 truncated) and the last gives
-                            // 75. An empty archive never enters the loop, so no division by zero
-                            // occurs.
-                            int progressPercent = 30 + (int)((double)extractedCount / totalEntries * 45);
-                            UpdateStatus(progressCallback, progressPercent, "Installing: " + Path.GetFileName(entry.FullName));
+                            int totalEntries = archive.Entries.Count;
+                            int extractedCount = 0;
 
-                            // GetFullPath resolves any .. segments in the entry name, and entries
-                            // whose resolved path does not start with the install folder path are
-                            // skipped instead of written.
-                            string destPath = Path.GetFullPath(Path.Combine(installDir, entry.FullName));
-                            if (!destPath.StartsWith(installDir, StringComparison.OrdinalIgnoreCase))
+                            foreach (var entry in archive.Entries)
                             {
-                                continue;
-                            }
+                                extractedCount++;
+                                // Progress runs from 30 to 75 across the entries. With 4 entries, the
+                                // second gives 30 + 0.5 * 45 = 52 (22.5 truncated) and the last gives
+                                // 75. An empty archive never enters the loop, so no division by zero
+                                // occurs.
+                                int progressPercent = 30 + (int)((double)extractedCount / totalEntries * 45);
+                                UpdateStatus(progressCallback, progressPercent, "Installing: " + Path.GetFileName(entry.FullName));
 
-                            // An entry with an empty Name has a FullName ending in a separator and
-                            // stands for a folder.
-                            if (string.IsNullOrEmpty(entry.Name))
-                            {
-                                // Directory
-                                Directory.CreateDirectory(destPath);
-                            }
-                            else
-                            {
-                                // File
-                                string parentDir = Path.GetDirectoryName(destPath);
-                                if (parentDir != null && !Directory.Exists(parentDir))
+                                // GetFullPath resolves any .. segments in the entry name, and entries
+                                // whose resolved path does not start with the install folder path are
+                                // skipped instead of written.
+                                string destPath = Path.GetFullPath(Path.Combine(installDir, entry.FullName));
+                                if (!destPath.StartsWith(installDir, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    Directory.CreateDirectory(parentDir);
+                                    continue;
                                 }
-                                // Overwrite is on, so a reinstall replaces existing files.
-                                entry.ExtractToFile(destPath, true);
+
+                                // An entry with an empty Name has a FullName ending in a separator and
+                                // stands for a folder.
+                                if (string.IsNullOrEmpty(entry.Name))
+                                {
+                                    // Directory
+                                    Directory.CreateDirectory(destPath);
+                                }
+                                else
+                                {
+                                    // File
+                                    string parentDir = Path.GetDirectoryName(destPath);
+                                    if (parentDir != null && !Directory.Exists(parentDir))
+                                    {
+                                        Directory.CreateDirectory(parentDir);
+                                    }
+                                    // Overwrite is on, so a reinstall replaces existing files.
+                                    entry.ExtractToFile(destPath, true);
+                                }
                             }
                         }
                     }
-
-                    try
+                    finally
                     {
-                        File.Delete(tempPayload);
+                        try
+                        {
+                            File.Delete(tempPayload);
+                        }
+                        catch { }
                     }
-                    catch { }
                 }
 
                 UpdateStatus(progressCallback, 80, "Creating desktop and Start Menu shortcuts...");
@@ -189,7 +194,7 @@ namespace SpCrmInstaller
                 UpdateStatus(progressCallback, 90, "Configuring Windows program registry...");
 
                 // Register uninstaller in Windows registry under CurrentUser (no elevation required)
-                RegisterUninstall(installDir, targetExe);
+                RegisterUninstall(installDir, targetExe, desktopLnk, startMenuFolder);
 
                 UpdateStatus(progressCallback, 100, "Installation completed successfully!");
 
@@ -244,7 +249,7 @@ namespace SpCrmInstaller
             catch { }
         }
 
-        private static void RegisterUninstall(string installDir, string targetExe)
+        private static void RegisterUninstall(string installDir, string targetExe, string desktopLnk, string startMenuFolder)
         {
             try
             {
@@ -262,8 +267,10 @@ namespace SpCrmInstaller
                         key.SetValue("Publisher", "KK Valroria (OPC) Private Limited");
                         key.SetValue("InstallLocation", installDir);
                         // Uninstalling runs rd /s /q, which deletes the install folder and
-                        // everything in it without prompting.
-                        key.SetValue("UninstallString", "cmd.exe /c rd /s /q \"" + installDir + "\"");
+                        // everything in it without prompting, then deletes this key, the desktop
+                        // shortcut and the Start Menu folder.
+                        key.SetValue("UninstallString", "cmd.exe /c rd /s /q \"" + installDir + "\" & reg delete \"HKCU\\" + regPath
+                            + "\" /f & del /f /q \"" + desktopLnk + "\" & rd /s /q \"" + startMenuFolder + "\"");
                         // NoModify and NoRepair set to 1 hide the modify and repair options for
                         // this entry.
                         key.SetValue("NoModify", 1, RegistryValueKind.DWord);

@@ -79,7 +79,10 @@ namespace SpCrmInstaller.Tests
                 Assert.Equal("1.1.14", read["DisplayVersion"]);
                 Assert.Equal("KK Valroria (OPC) Private Limited", read["Publisher"]);
                 Assert.Equal(installDir, read["InstallLocation"]);
-                Assert.Equal("cmd.exe /c rd /s /q \"" + installDir + "\"", read["UninstallString"]);
+                // Under Mono the desktop is HOME/Desktop and the Start Menu folder is made in the working folder.
+                Assert.Equal("cmd.exe /c rd /s /q \"" + installDir + "\" & reg delete \"HKCU\\Software\\Microsoft\\Windows"
+                    + "\\CurrentVersion\\Uninstall\\SPCRM\" /f & del /f /q \"" + Path.Combine(home, "Desktop", "SP-CRM.lnk")
+                    + "\" & rd /s /q \"SP-CRM\"", read["UninstallString"]);
 
                 string started = Path.Combine(installDir, "started.txt");
                 WaitFor(() => File.Exists(started));
