@@ -11,8 +11,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Security.Principal;
 using System.Threading;
 using Microsoft.Win32;
 using System.Windows.Forms;
